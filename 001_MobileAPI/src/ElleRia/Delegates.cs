@@ -1,0 +1,4 @@
+namespace ixviLor
+{
+    internal delegate void MessageDelegate(string msg);
+}

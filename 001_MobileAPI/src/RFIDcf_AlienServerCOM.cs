@@ -1,0 +1,87 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Net;
+
+namespace ixviLor
+{
+	/// <summary>
+	/// A COM User will need to implement this interface when handling the events.
+	/// </summary>
+	[Guid("7F896170-F549-4aab-BF63-3900B47C5CD5"),
+	 InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	public interface IAlienServerEvents
+	{
+		[DispId(1)]
+		void ServerMessageReceived(string msg);
+		[DispId(2)]
+		void ServerConnectionEstablished(string guid);
+		[DispId(3)]
+		void ServerConnectionEnded(string guid);
+		[DispId(4)]
+		void ServerListeningStarted();
+		[DispId(5)]
+		void ServerListeningStopped();
+		[DispId(6)]
+		void ServerSocketError(string msg);
+	}
+
+	/// <summary>
+	/// Information carried by a notification received from a reader.
+	/// </summary>
+	[Guid("3D234B35-F85E-4259-B76F-36AEEF6E0455"),
+	 InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	public interface INotifyInfo
+	{
+		[DispId(1)]
+		string ReaderName {get; set;}
+		[DispId(2)]
+		string ReaderType {get; set;}
+		[DispId(3)]
+		string IPAddress {get; set;}
+		[DispId(4)]
+		string CommandPort {get; set;}
+		[DispId(5)]
+		string Time {get; set;}
+		[DispId(6)]
+		string Reason {get; set;}
+		[DispId(7)]
+		string StartTriggerLines {get; set;}
+		[DispId(8)]
+		string StopTriggerLines {get; set;}
+		[DispId(9)]
+		ITagInfo[] TagList {get; set;}
+		[DispId(10)]
+		string MACAddress {get; set;}
+	}
+
+	[Guid("DDC1E155-2BC0-4972-9D65-EECC9B84D397"),  
+	 InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	public interface IAlienServerCOM
+	{
+		[DispId(1)]
+		void StartListening();
+		[DispId(2)]
+		void StopListening();
+		[DispId(3)]
+		int ParseNotification(string sNotification, out INotifyInfo notifyInfo);
+		[DispId(4)]
+		int GetAllIPAddressesStrings(out string[] allIPAddresses);
+		[DispId(5)]
+		int GetCurrentNotifications(out INotifyInfo[] allNotifications);
+
+		[DispId(10)]
+		int Port {get; set;}
+		[DispId(11)]
+		string IPAddressString {get; set;}
+		[DispId(12)]
+		bool IsListening {get;}
+		[DispId(13)]
+		int MaxNotifications {get; set;}
+		[DispId(14)]
+		int ActiveConnectionsCount {get;}
+		[DispId(15)]
+		string NotificationHost {get; set;}
+		[DispId(16)]
+		bool Logging {get; set;}
+	}
+}
