@@ -595,4 +595,23 @@ namespace ixviLor
 
 		/////////////////////////////////////////////////
 	}
+
+	/// <summary>
+	/// A COM User will need to implement this interface when handling the reader's events.
+	/// </summary>
+	[Guid("5C0E4A7B-3D52-4F0B-9E61-7A2B8C4D1E93"),
+	 InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	public interface IAlienReaderEvents
+	{
+		[DispId(1)]
+		void DataReceived(string data);
+		[DispId(2)]
+		void MessageReceived(string data);
+		[DispId(3)]
+		void Connected();
+		[DispId(4)]
+		void Disconnected(string data);
+		[DispId(5)]
+		void AlienChannelDown(string message);
+	}
 }

@@ -84,4 +84,44 @@ namespace ixviLor
 		[DispId(16)]
 		bool Logging {get; set;}
 	}
+
+	/// <summary>
+	/// Information carried by an I/O event received from a reader.
+	/// </summary>
+	[Guid("9A3F6C21-84D7-4E5B-A0C2-3B7E1F9D6A48"),
+	 InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	public interface IAlienIOInfo
+	{
+		[DispId(1)]
+		eIOType IOType {get; set;}
+		[DispId(2)]
+		string Time {get; set;}
+		[DispId(3)]
+		string Value {get; set;}
+		[DispId(4)]
+		string MACAddress {get; set;}
+	}
+
+	[Guid("E7B2D94A-1C63-4F8E-B5A0-6D2C9F3E8B17"),
+	 InterfaceType(ComInterfaceType.InterfaceIsDual)]
+	public interface IAlienDataDirectorCOM
+	{
+		[DispId(1)]
+		void AddServer(TalvoZa server);
+		[DispId(2)]
+		void RemoveServer(string notificationHost);
+		[DispId(3)]
+		bool Contains(string notificationHost);
+		[DispId(4)]
+		void ConnectToHost();
+		[DispId(5)]
+		void Disconnect();
+
+		[DispId(10)]
+		bool IsConnectedToHost {get;}
+		[DispId(11)]
+		int TargetPort {get;}
+		[DispId(12)]
+		IPAddress TargetIPAddress {get;}
+	}
 }

@@ -10,6 +10,15 @@ namespace ixviLor
         ReceiveFrom,
     }
 
+    //
+    // Reader connection interfaces
+    //
+    public enum ComInterface
+    {
+        enumTCPIP,
+        enumSerial,
+    }
+
     public enum eProgramSuccessFormat
     {
         Success,

@@ -219,6 +219,7 @@ namespace mineVan
             mClients = new Hashtable();
             for ( int i = 0; i < 3; ++i ) {
                 addServerEvents( i );
+                if ( !mServers[i].IsListening ) { mServers[i].StartListening(); }
             }
 
             ColumnHeader chd = new ColumnHeader();
@@ -461,7 +462,7 @@ namespace mineVan
 
         private void btnClear_Click( object sender, EventArgs e )
         {
-            lsvMessages.Clear();
+            lsvMessages.Items.Clear();
         }
 
         private void connect( MyStoredReaderState myReaderState, ref clsReader reader )

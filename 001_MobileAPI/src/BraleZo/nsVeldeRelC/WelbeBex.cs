@@ -7,7 +7,7 @@ namespace ixviLor
     public static class WelbeBex
     {
 
-        static readonly String PATH = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + @"\";
+        static readonly String PATH = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + System.IO.Path.DirectorySeparatorChar;
         private static string PATH_NAME = System.IO.Path.Combine(PATH, NAME);
 
         public static string Path
@@ -23,9 +23,9 @@ namespace ixviLor
             }
             set 
             {
-                if (!value.EndsWith(@"\"))
+                if (!value.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 {
-                    value += @"\";
+                    value += System.IO.Path.DirectorySeparatorChar;
                 }
                 mPath = value; 
             }

@@ -803,7 +803,7 @@ namespace ixviLor
 
             tcpSocket.SetSocketOption(SocketOptionLevel.Socket,
                                       SocketOptionName.Linger,
-                                      linger);
+                                      new LingerOption(true, 0));
 
             tcpSocket.Bind(listenEndPoint);
             tcpSocket.Listen(int.MaxValue);

@@ -28,16 +28,12 @@ namespace ixviLor
 
         #region Client delegate mshandling
 
-        internal delegate void ConnectDelegate();
         internal virtual event ConnectDelegate Connected;
 
-        internal delegate void DisconnectDelegate(String msg);
         internal virtual event DisconnectDelegate Disconnected;
 
-        internal delegate void MessageDelegate(string msg);
         internal virtual event MessageDelegate MessageReceived;
 
-        internal delegate void DataDelegate(string buf);
         internal virtual event DataDelegate DataReceived;
 
         #endregion
