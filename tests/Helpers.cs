@@ -6,8 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Tests
 {
     // The reader stand-in (stubs/reader), run as its own process on a free port of 127.0.0.1.
@@ -76,6 +74,7 @@ namespace Tests
     {
         internal readonly TcpListener Socket = new TcpListener(IPAddress.Loopback, 0);
         private readonly System.Text.StringBuilder mReceived = new System.Text.StringBuilder();
+        private readonly System.Collections.Generic.List<TcpClient> mClients = new System.Collections.Generic.List<TcpClient>();
 
         internal Listener()
         {
@@ -87,6 +86,7 @@ namespace Tests
                     while (true)
                     {
                         TcpClient client = Socket.AcceptTcpClient();
+                        lock (mClients) { mClients.Add(client); }
                         new Thread(() =>
                         {
                             byte[] buffer = new byte[4096];
@@ -110,9 +110,11 @@ namespace Tests
 
         internal string Received { get { lock (mReceived) { return mReceived.ToString(); } } }
 
+        // The host goes away: the listener and every connection it accepted close.
         public void Dispose()
         {
             Socket.Stop();
+            lock (mClients) { mClients.ForEach(c => c.Close()); }
         }
     }
 }
