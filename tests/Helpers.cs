@@ -118,3 +118,32 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    // A serial line: socat links COM<n> in the test folder to a pseudo-terminal whose other side
+    // is the reader stand-in in serial mode (or, with no reader, a program that never answers).
+    sealed class Pty : IDisposable
+    {
+        private readonly Process mSocat;
+        private readonly string mLink;
+
+        internal Pty(int com, string readerArgs)
+        {
+            mLink = Path.Combine(StandIn.Folder, "COM" + com);
+            string exec = readerArgs == null ? "sleep 60" : "mono StubReader.exe --serial " + readerArgs;
+            mSocat = StandIn.Run("socat", "pty,link=COM" + com + ",raw,echo=0 \"EXEC:'" + exec + "'\"");
+            StandIn.WaitUntil(() => File.Exists(mLink));
+        }
+
+        public void Dispose()
+        {
+            if (!mSocat.HasExited)
+            {
+                mSocat.Kill();
+            }
+            mSocat.WaitForExit();
+            File.Delete(mLink);
+        }
+    }
+}

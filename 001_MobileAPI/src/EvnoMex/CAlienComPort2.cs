@@ -13,6 +13,7 @@ namespace ixviLor {
     internal sealed class CAlienComPort2 : CBaseConnectionToReader {
 
         private SerialPort mPort;
+        private Thread mReader;
         private string msPortName = "COM1:";
         private int miBaudRate = 115200;
         private int mTimeoutInterval = 60000; // in millisec
@@ -97,9 +98,9 @@ namespace ixviLor {
                 mBuffer.Length = 0;
             }
             mbConnected = true;
-            Thread reader = new Thread(readThreadEntryPoint);
-            reader.IsBackground = true;
-            reader.Start(mPort);
+            mReader = new Thread(readThreadEntryPoint);
+            mReader.IsBackground = true;
+            mReader.Start(mPort);
             if (Connected != null) {
                 Connected();
             }
@@ -114,6 +115,9 @@ namespace ixviLor {
             if (mbConnected) {
                 mbConnected = false;
                 mbListening = false;
+                if (mReader != Thread.CurrentThread) {
+                    mReader.Join(); // its read ends within the port's ReadTimeout
+                }
                 try {
                     mPort.Close();
                 }
