@@ -77,11 +77,17 @@ namespace Tests
 
             public void Dispose()
             {
-                if (mUi.IsAlive)
+                try
                 {
-                    Form.Invoke((Action)Form.Close);
+                    if (mUi.IsAlive && !Form.IsDisposed)
+                    {
+                        Form.Invoke((Action)Form.Close);
+                    }
                 }
-                Reader.Dispose();
+                finally
+                {
+                    Reader.Dispose();
+                }
             }
         }
 

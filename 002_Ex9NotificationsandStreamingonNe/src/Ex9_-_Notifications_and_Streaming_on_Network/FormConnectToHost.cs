@@ -32,6 +32,18 @@ namespace mineVan
             get { return int.Parse( txtPort.Text.Trim() ); }
         }
 
+        // OK closes the dialog only with a host IP address and a port that Form9 can use.
+        private void btnOK_Click( object sender, EventArgs e )
+        {
+            IPAddress ip;
+            int port;
+            if ( IPAddress.TryParse( txtHost.Text.Trim(), out ip ) && int.TryParse( txtPort.Text.Trim(), out port ) ) {
+                this.DialogResult = DialogResult.OK;
+            } else {
+                MessageBox.Show( "Please enter the host's IP address and port." );
+            }
+        }
+
         //Required by the Windows Form Designer
         private void InitializeComponent()
         {
@@ -73,12 +85,12 @@ namespace mineVan
             // 
             // btnOK
             // 
-            this.btnOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.btnOK.Location = new System.Drawing.Point(80, 60);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new System.Drawing.Size(68, 22);
             this.btnOK.TabIndex = 2;
             this.btnOK.Text = "OK";
+            this.btnOK.Click += new System.EventHandler(this.btnOK_Click);
             // 
             // btnCancel
             // 
