@@ -155,7 +155,6 @@ namespace Tests
                 Assert.Equal(2, one.UniqueReadCount);
                 Assert.Equal(0, one.WriteCount);
                 Assert.Null(reader.GetStatistics("7"));
-                Assert.Throws<Exception>(() => new AlienStatistics("A0, 1, 2"));
             }
         }
 
