@@ -80,6 +80,7 @@ namespace mineVan
             // btnClear
             // 
             this.btnClear.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.btnClear.BackColor = System.Drawing.SystemColors.Control;
             this.btnClear.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
             this.btnClear.Location = new System.Drawing.Point(180, 125);
             this.btnClear.Name = "btnClear";
@@ -150,6 +151,7 @@ namespace mineVan
             // 
             // btnAddReader
             // 
+            this.btnAddReader.BackColor = System.Drawing.SystemColors.Control;
             this.btnAddReader.Font = new System.Drawing.Font("Tahoma", 8F, System.Drawing.FontStyle.Bold);
             this.btnAddReader.Location = new System.Drawing.Point(6, 21);
             this.btnAddReader.Name = "btnAddReader";
@@ -225,7 +227,7 @@ namespace mineVan
             ColumnHeader chd = new ColumnHeader();
             chd.Text = "Alien Servers";
             lsvServers.Columns.Add( chd );
-            lsvMessages.Columns.Add( new ColumnHeader() );
+            lsvMessages.Columns.Add( new ColumnHeader() { Width = 800 } );
 
             mDiscoverer = new clsReaderMonitor();
             mDiscoverer.ReaderAdded += new clsReaderMonitor.ReaderAddedEventHandler( mDiscoverer_ReaderAdded );
