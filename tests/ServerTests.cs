@@ -48,6 +48,8 @@ namespace Tests
                 Assert.Equal(eIOType.DI, events[0].IOType);
                 Assert.Equal("00:1B:5F:00:00:07", events[0].MACAddress);
                 Assert.NotEqual(events[0].Value, events[1].Value);
+                reader.IOStreamMode = "Off";
+                StandIn.WaitUntil(() => server.ActiveConnectionsCount == 0); // every closed connection is counted off
             }
         }
 

@@ -434,9 +434,7 @@ namespace ixviLor {
                     }
                     catch {
                     }
-                    lock (moRenewLock) {
-                        mRenewTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-                    }
+                    mRenewTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 }
                 if (!silent) {
                     raiseDisconnected ("Disconnected by user.");
@@ -506,9 +504,7 @@ namespace ixviLor {
                             }
                             // Begin sending the data to the remote device.
                             mSocket.BeginSend (byteWrite, 0, byteWrite.Length, 0, new AsyncCallback (writeCallback), state1);
-                            lock (moRenewLock) {
-                                mRenewTimer.Change (mRenewInterval, mRenewInterval);
-                            }
+                            mRenewTimer.Change (mRenewInterval, mRenewInterval);
                         }
                     }
                     catch (System.Exception ex) {

@@ -659,6 +659,7 @@ namespace ixviLor
                         {
                             tcpParent.raiseConnectionEndedEvent(id);
                             RemoveIo(io);
+                            tcpParent.RemoveClient(this);
                         }
                         else
                         {
