@@ -131,6 +131,7 @@ namespace Tests
             ios = AlneLin.ParseMultipleIOEvents("<IO><Type>DO</Type><Data>5</Data></IO><IO><Type>DI</Type><Data>6</Data></IO>");
             Assert.Equal("6", ios[1].Value);
             Assert.Equal(eIOType.DO, ios[0].IOType);
+            Assert.Equal("7", AlneLin.ParseAlienIOEvent("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<IO><Type>DI</Type><Data>7</Data></IO>").Value);
 
             Assert.Null(AlneLin.ParseAlienIOEvent("IO:AI, Data:1"));
             Assert.Null(AlneLin.ParseAlienIOEvent("IO:DI, Speed:1"));

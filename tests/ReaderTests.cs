@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ixviLor;
 using Xunit;
 
@@ -27,6 +31,8 @@ namespace Tests
                 Exception ex = Assert.Throws<Exception>(() => intruder.ConnectAndLogin("127.0.0.1", standIn.Port, "alien", "wrong"));
                 Assert.Equal("Login failed.  Disconnected.", ex.Message);
                 Assert.False(intruder.IsConnected);
+                ex = Assert.Throws<Exception>(() => intruder.ConnectAndLogin("127.0.0.1", standIn.Port, "alien", null));
+                Assert.Equal("Login failed.  Disconnected.", ex.Message);
 
                 clsReader nowhere = new clsReader();
                 nowhere.InitOnNetwork("127.0.0.1", StandIn.FreePort());
@@ -198,6 +204,33 @@ namespace Tests
                 StandIn.WaitUntil(() => disconnected != null);
                 Assert.False(reader.IsConnected);
             }
+        }
+
+        [Fact]
+        public void WatchdogClosesTheConnectionOnAWrongAnswer()
+        {
+            TcpListener fake = new TcpListener(IPAddress.Loopback, 0);
+            fake.Start();
+            clsReader reader = new clsReader();
+            reader.InitOnNetwork("127.0.0.1", ((IPEndPoint)fake.LocalEndpoint).Port);
+            Assert.Equal("Connected", reader.Connect());
+            using (Socket peer = fake.AcceptSocket())
+            {
+                peer.ReceiveTimeout = 10000;
+                StreamReader input = new StreamReader(new NetworkStream(peer));
+                Task<bool> login = Task.Run(() => reader.Login("alien", "password"));
+                input.ReadLine();
+                input.ReadLine();
+                peer.Send(new byte[] { 0 });
+                Assert.EndsWith("Get NetworkTimeout", input.ReadLine());
+                peer.Send(System.Text.Encoding.ASCII.GetBytes("NetworkTimeout = 6\r\n\0"));
+                Assert.True(login.Result);
+                Assert.Equal("\x01", input.ReadLine()); // the watchdog
+                peer.Send(System.Text.Encoding.ASCII.GetBytes("Error\r\n\0"));
+                Assert.Null(input.ReadLine()); // the socket is closed
+                Assert.False(reader.IsConnected);
+            }
+            fake.Stop();
         }
     }
 }

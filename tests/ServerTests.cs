@@ -50,6 +50,14 @@ namespace Tests
                 Assert.NotEqual(events[0].Value, events[1].Value);
                 reader.IOStreamMode = "Off";
                 StandIn.WaitUntil(() => server.ActiveConnectionsCount == 0); // every closed connection is counted off
+
+                using (System.Net.Sockets.TcpClient peer = new System.Net.Sockets.TcpClient("127.0.0.1", server.Port))
+                {
+                    StandIn.WaitUntil(() => server.ActiveConnectionsCount == 1);
+                    byte[] endless = System.Text.Encoding.ASCII.GetBytes(new string('x', 1048577));
+                    peer.GetStream().Write(endless, 0, endless.Length);
+                    StandIn.WaitUntil(() => server.ActiveConnectionsCount == 0); // a message never ended is dropped
+                }
             }
         }
 

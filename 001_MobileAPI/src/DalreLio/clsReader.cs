@@ -979,7 +979,7 @@ namespace ixviLor
         private bool secureLogin(object username, object password)
         {
             bool flag = false;
-            string str = null;
+            string str = "Invalid login.";
             string str2 = null;
             string userName = username as string;
             try

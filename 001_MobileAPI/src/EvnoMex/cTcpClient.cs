@@ -243,8 +243,8 @@ namespace ixviLor {
 
                 string response = TransactSync(System.Convert.ToString(charOne) + "\r\n");
                 if (response != '\0'.ToString()) {
-                    raiseDisconnected("Watchdog failed.  Closing socket...");
                     Close(false, true);
+                    raiseDisconnected("Watchdog failed.  Closing socket...");
                     mbInsideTimer = false;
                     return;
                 }
@@ -475,6 +475,7 @@ namespace ixviLor {
                         break;
                     }
                     if (mSocket == null || !mSocket.Connected) {
+                        Close (false, true);
                         raiseDisconnected ("Device disconnected.");
                         break;
                     }
@@ -530,6 +531,7 @@ namespace ixviLor {
             }
             catch (System.Exception ex) {
                 WelbeBex.WriteLine (mbWelbeBex, "myClient.writeCallback(): " + ex.Message);
+                Close (false, true);
                 raiseDisconnected ("Device disconnected.");
             }
         }

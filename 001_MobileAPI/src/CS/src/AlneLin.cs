@@ -750,7 +750,7 @@ namespace ixviLor
             {
                 XmlDocument doc = new XmlDocument();
                 doc.PreserveWhitespace = false;
-                string newInput = "<MULTIPLE-IOs>" + sInput + "</MULTIPLE-IOs>";
+                string newInput = "<MULTIPLE-IOs>" + sInput.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "") + "</MULTIPLE-IOs>";
                 doc.LoadXml(newInput.Replace("\0", ""));
                 XmlNode root = doc.DocumentElement;
 

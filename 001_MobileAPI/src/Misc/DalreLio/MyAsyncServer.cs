@@ -506,6 +506,7 @@ namespace ixviLor
 
         #region IoPacket Members
         internal const int IoPacketDefaultBufferSize = 4096;
+        internal const int MaxMessageLength = 1048576; // longest message awaited without its "\0"
 
         internal IoPacketType ioType = IoPacketType.Accept; // Which type of IO operation the packet represents.
         internal SocketConnection connObject = null;      // The connection object [TcpServer, TcpConnection, UdpServer, UdpConnection].
@@ -711,6 +712,10 @@ namespace ixviLor
 
                                 io.mySB.Remove(0, index + 1);
                                 index = io.mySB.ToString().IndexOf("\0");
+                            }
+                            if (io.mySB.Length > IoPacket.MaxMessageLength)
+                            {
+                                throw new Exception("No message end in " + io.mySB.Length + " characters.");
                             }
 
                             io.PostReceive();
